@@ -112,7 +112,7 @@ namespace Torvoza.Kingshop.NewDal
                 cf.AddCondition("CreateDateBegin", "A.Po_Start_Time", DbType.DateTime, ">=");
                 cf.AddCondition("CreateDateEnd", "A.Po_Start_Time", DbType.DateTime, "<=");
                 cf.AddCondition("ShopDateBegin", "A.Sell_St_Time", DbType.DateTime, ">=");
-                cf.AddCondition("ShopDateEnd", "", DbType.DateTime, "<=");
+                cf.AddCondition("ShopDateEnd", "A.Sell_Et_Time", DbType.DateTime, "<=");
 
                 string warehouseTable = string.Empty;
                 if (dsFilter.Tables.Contains("WareHouse"))
@@ -664,7 +664,7 @@ namespace Torvoza.Kingshop.NewDal
 
                     #region 处理未拣货JIT订单信息表
                     sb.Clear();
-                    sb.AppendLine("DELETE KS2_JITUnPickInfo WHERE EXISTS(SELECT 1 FROM [" + tmpTablePick + "] CA WHERE Po_No=CA.Po_No)");
+                    sb.AppendLine("DELETE KS2_JITUnPickInfo WHERE EXISTS(SELECT 1 FROM [" + tmpTablePick + "] CA WHERE KS2_JITUnPickInfo.Po_No=CA.Po_No)");
                     using (DbCommand dbCommand = db.GetSqlStringCommand(sb.ToString()))
                     {
                         dbCommand.Connection = conn;
