@@ -764,7 +764,7 @@ namespace Torvoza.Kingshop.NewDal
                 using (DbConnection conn = db.CreateConnection())
                 {
                     conn.Open();
-                    string tempTable = GetFindTemp(dsFilter, db, conn, userNo);
+                    string tempTable = GetFindTempForPick(dsFilter, db, conn, userNo);
 
                     sb.Clear();
                     sb.AppendLine("SELECT COUNT(1)");
@@ -868,7 +868,7 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine("SELECT DISTINCT A.PickId, A.PickNum");
                 sb.AppendLine(" INTO " + strFirstFindTable);
                 sb.AppendLine("     From WPH_VipShopOrderInfo A");
-                sb.AppendLine("         INNER JOIN KS2_JITPoOrder B on A.PickId = B.Po_No");
+                sb.AppendLine("         INNER JOIN KS2_JITPoOrder B on A.PoId = B.Po_No");
                 sb.AppendLine(" WHERE 1=1");
                 sb.AppendLine(cf.GetConditionSQL());
 
@@ -1235,12 +1235,13 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.Clear();
                     sbSql.AppendLine("Select A.SendTime");
                     sbSql.AppendLine(" From KS2_RetailOrder A");
-                    sbSql.AppendLine(" Inner Join KS2_JitPoOrder B On A.VipPoOrderID=B.VipPoOrderID");
+                    sbSql.AppendLine(" Inner Join KS2_JitPoOrder B On A.VipPoOrderID=B.Po_No");
                     sbSql.AppendLine(" Where A.RetailOrderID=@RetailOrderID");
 
                     using (DbCommand dbCommand = db.GetSqlStringCommand(sbSql.ToString()))
                     {
                         dbCommand.Connection = conn;
+                        db.AddInParameter(dbCommand, "RetailOrderID", DbType.AnsiString, TranSportMode);
 
                         result.Result = db.ExecuteDataSet(dbCommand).Tables[0].Copy();
                         return result;
