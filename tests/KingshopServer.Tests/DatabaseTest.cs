@@ -56,11 +56,15 @@ namespace KingshopServer.Tests
             return ds;
         }
 
+        /// <summary>
+        /// A table whose columns take the types of the first row's values.
+        /// </summary>
         protected static DataTable Table(string columns, params object[][] rows)
         {
             DataTable dt = new DataTable();
-            foreach (string column in columns.Split(','))
-                dt.Columns.Add(column);
+            string[] names = columns.Split(',');
+            for (int i = 0; i < names.Length; i++)
+                dt.Columns.Add(names[i], rows.Length > 0 && rows[0][i] != null ? rows[0][i].GetType() : typeof(string));
             foreach (object[] row in rows)
                 dt.Rows.Add(row);
             return dt;
