@@ -103,8 +103,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data.Sql
                     + " FROM " + string.Join(", ", from) + " WHERE " + string.Join(" AND ", where);
             }
 
-            s = Regex.Replace(s, @"\bDELETE\s+(?!FROM\b)", "DELETE FROM ", I);
-            s = Regex.Replace(s, @"\bINSERT\s+(?!INTO\b)", "INSERT INTO ", I);
+            s = Regex.Replace(s, @"\bDELETE(?!\s+FROM\b)\s+", "DELETE FROM ", I);
+            s = Regex.Replace(s, @"\bINSERT(?!\s+INTO\b)\s+", "INSERT INTO ", I);
             s = Regex.Replace(s, @"\bCREATE\s+CLUSTERED\s+INDEX\b", "CREATE INDEX", I);
             s = Regex.Replace(s, @"\bN?VARCHAR\s*\(\s*MAX\s*\)", "text", I);
             s = Regex.Replace(s, @"\bDATETIME\b", "timestamp", I);

@@ -1901,7 +1901,7 @@ namespace Torvoza.Kingshop.NewDal
 
                     string otherBarCode = drOther["BarCode"].ConvertToString();    //当前货单的条形码
                     //if a first 如果没有找到与正在循环的JIT货单中的条码相同的数据，则可能存在可匹配的单
-                    DataRow dr = gdrRenotice.First(a => otherBarCode.Equals(drOther["BarCode"].ConvertToString()));
+                    DataRow dr = gdrRenotice.FirstOrDefault(a => otherBarCode.Equals(a["BarCode"].ConvertToString()));
                     if (dr == null)
                     {
                         int thisOrderOtherSSQuantity = drOther["SSQuantity"].ConvertToInt();
