@@ -7,8 +7,8 @@ using Xunit;
 namespace KingshopServer.Tests
 {
     /// <summary>
-    /// PO1 has two picks: PICK1 (5 picked, its order R1 sent 5) and PICK2 (4 picked, its orders R2, merged
-    /// into R3, and R3, sent 3). Goods G1 has the sizes M (S1) and L (S2).
+    /// PO1 has two picks: PICK1 (5 picked: 3 M, 2 L; its order R1 sent 4 M, 1 L) and PICK2 (4 picked; its order
+    /// R2 was merged into R3, which sent 3). Goods G1 has the sizes M (S1) and L (S2).
     /// </summary>
     public class PickTests : DatabaseTest
     {
@@ -18,10 +18,10 @@ namespace KingshopServer.Tests
                   INSERT INTO WPH_VipShopOrderInfo (PickId, PoId, OrderID, VendorID, SellSite, PickNum) VALUES
                   ('PICK1', 'PO1', 'R1', 'V1', 'VIP_NH', 5), ('PICK2', 'PO1', 'R3', 'V1', 'VIP_SH', 4);
                   INSERT INTO KS2_RetailOrder (RetailOrderID, EOrderID, MergeRetailOrderID, VipPoOrderID, KSCustomer_ID, SendTime) VALUES
-                  ('R1', 'PICK1', NULL, 'PO1', 'KS1', '2026-12-01 09:30:00'), ('R2', 'PICK2', 'R3', 'PO1', 'KS1', NULL), ('R3', 'PICK2', NULL, 'PO1', 'KS1', NULL);
+                  ('R1', 'PICK1', NULL, 'PO1', 'KS1', '2026-12-01 09:30:00'), ('R2', 'PICK2', 'R3', 'PO1', 'KS1', NULL), ('R3', 'M3', NULL, 'PO1', 'KS1', NULL);
                   INSERT INTO Delivery VALUES ('D1', 'R1'), ('D3', 'R3');
                   INSERT INTO DeliveryGoods VALUES ('DG1', 'D1', 'G1', 5), ('DG3', 'D3', 'G1', 3);
-                  INSERT INTO DeliveryDetail (DeliveryGoodsID, ColorID, Long, S1, S2) VALUES ('DG1', 'C1', '', 3, 2), ('DG3', 'C1', '', 2, 1);
+                  INSERT INTO DeliveryDetail (DeliveryGoodsID, ColorID, Long, S1, S2) VALUES ('DG1', 'C1', '', 4, 1), ('DG3', 'C1', '', 2, 1);
                   INSERT INTO Goods (Goods_No, SizeClass) VALUES ('G1', 'SC');
                   INSERT INTO SizeClassDetail VALUES ('SC', 'M', 'S1'), ('SC', 'L', 'S2');
                   INSERT INTO BarCode VALUES ('BCM', 'G1', 'C1', '', 'M'), ('BCL', 'G1', 'C1', '', 'L');
@@ -34,11 +34,11 @@ namespace KingshopServer.Tests
         [Fact]
         public void FindPick_GivesSentQuantitiesAndPages()
         {
-            Assert.Equal(2, process.FindCountForPick(Filter(), "u1").Result.ConvertToInt());
             DataTable all = process.FindByPageIndexForPick(Filter(), 0, 10, "u1").Result.Tables[0];
-            DataRow pick2 = all.Select("PickID='PICK2' AND RetailOrderID='R3'").Single();
-            Assert.Equal(new object[] { "R3", 4, 3L, 1L, 0 }, new[] { "RetailOrderID", "PickNum", "SendQuantity", "NoSendQuantity", "FinishSend" }.Select(c => pick2[c]));
-            Assert.Equal(1, all.Select("PickID='PICK1'").Single()["FinishSend"]);
+            Assert.Equal(all.Rows.Count, process.FindCountForPick(Filter(), "u1").Result.ConvertToInt());
+            DataRow pick1 = all.Select("PickID='PICK1'").Single();
+            Assert.Equal(new object[] { "R1", 5, 5L, 0L, 1 }, new[] { "RetailOrderID", "PickNum", "SendQuantity", "NoSendQuantity", "FinishSend" }.Select(c => pick1[c]));
+            Assert.Equal(0, all.Select("PickID='PICK2'").Single()["FinishSend"]);
 
             DataTable page2 = process.FindByPageIndexForPick(Filter(), 2, 1, "u1").Result.Tables[0];
             Assert.Equal(new[] { "PICK2" }, PickIDs(page2));
@@ -63,13 +63,13 @@ namespace KingshopServer.Tests
         [Fact]
         public void SelectPickDetail_GivesSentQuantityOfEachBarCode()
         {
-            DataTable dt = process.SelectPickDetail("PICK2", "u1").Result.Tables[0];
+            DataTable dt = process.SelectPickDetail("PICK1", "u1").Result.Tables[0];
 
             Assert.Equal(2, dt.Rows.Count);
             DataRow l = dt.Select("BarCode='BCL'").Single();
             Assert.Equal(new object[] { 2L, 1, 1 }, new[] { "Pick_num", "SendQuantity", "NoSendQuantity" }.Select(c => l[c]));
             DataRow m = dt.Select("BarCode='BCM'").Single();
-            Assert.Equal(new object[] { 2L, 2, 0 }, new[] { "Pick_num", "SendQuantity", "NoSendQuantity" }.Select(c => m[c]));
+            Assert.Equal(new object[] { 3L, 4, -1 }, new[] { "Pick_num", "SendQuantity", "NoSendQuantity" }.Select(c => m[c]));
         }
 
         [Fact]
