@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using System.Text;
 using Torvoza.Core;
 using Torvoza.DataTableEx;
@@ -14,6 +13,8 @@ namespace Torvoza.Common.Dal
     {
         private readonly DataTable filter;
         private readonly List<string[]> conditions = new List<string[]>();
+
+        public List<FindParameter> Parameters { get; } = new List<FindParameter>();
 
         public FindHelper(DataSet dsFilter)
         {
@@ -30,8 +31,6 @@ namespace Torvoza.Common.Dal
             conditions.Add(new[] { id, field, op });
             Parameters.Add(new FindParameter { Name = id, DbType = dbType, Value = op == "like" ? "%" + data + "%" : data });
         }
-
-        public List<FindParameter> Parameters { get; } = new List<FindParameter>();
 
         public string GetConditionSQL()
         {
