@@ -46,7 +46,7 @@ namespace KingshopServer.Tests
 
         private static string[] PickIDs(DataTable dt)
         {
-            return dt.Rows.Cast<DataRow>().Select(r => (string)r["PickID"]).Distinct().ToArray();
+            return dt.Rows.Cast<DataRow>().Select(r => (string)r["PickID"]).ToArray();
         }
 
         [Fact]
