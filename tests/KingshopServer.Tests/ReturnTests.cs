@@ -52,7 +52,7 @@ namespace KingshopServer.Tests
             Assert.Equal(2, process.FindCountForReturnInfo(Filter(), "u1").Result.ConvertToInt());
             DataSet page = process.FindByPageIndexForReturnInfo(Filter(), 0, 10, "u1").Result;
             DataRow rs1 = page.Tables["KS2_JItReturnInfo"].Select("ReturnSn='RS1'").Single();
-            Assert.Equal(new object[] { "PO1,PO2", "未完成", "货到付款", 6L, 900m }, new[] { "VipPoOrderID", "FinishStatus", "PayType", "TotalQuantity", "TotalUnitPrice" }.Select(c => rs1[c]));
+            Assert.Equal(new object[] { "PO1,PO2", "未完成", "货到付款", 6L, 300m }, new[] { "VipPoOrderID", "FinishStatus", "PayType", "TotalQuantity", "TotalUnitPrice" }.Select(c => rs1[c]));
             Assert.Equal("已完成", page.Tables["KS2_JItReturnInfo"].Select("ReturnSn='RS2'").Single()["FinishStatus"]);
             Assert.Equal(4, page.Tables["KS2_JItReturnInfoGoods"].Rows.Count);
             Assert.Equal("RN1,RN2,RN3", string.Join(",", page.Tables["ReturnInfo"].Select("Warehouse_Na='北京总仓'", "RenoticeID").Select(r => r["RenoticeID"])));

@@ -455,7 +455,7 @@ namespace Torvoza.Kingshop.NewDal
             sb.AppendLine(",VipPoOrderID = stuff((SELECT ',' + VipPoOrderID FROM  KS2_JItReturnInfoGoods WHERE ReturnSn= A.ReturnSn GROUP BY VipPoOrderID FOR XML PATH('')),1,1,''),A.WareHouseCode,A.ReturnType");
             sb.AppendLine(",CASE WHEN A.PayType=0 THEN '货到付款' WHEN A.PayType=1 THEN '现付月结' ELSE CAST(A.PayType AS VARCHAR(20)) END PayType,A.Consignee,A.Country,A.State,A.City,A.Region,A.Town,A.Address,A.PostCode");
             sb.AppendLine(",A.Telephone,A.Mobile,A.ToEmail,A.CcEmail,CAST(ISNULL(A.SelfReference,0) AS Bit) SelfReference,A.OutTime,A.TotalCases");
-            sb.AppendLine(",A.TotalSkus,SUM(B.Quantity) TotalQuantity,SUM(B.Quantity)*SUM(B.UnitPrice) TotalUnitPrice");
+            sb.AppendLine(",A.TotalSkus,SUM(B.Quantity) TotalQuantity,SUM(B.Quantity*B.UnitPrice) TotalUnitPrice");
             sb.AppendLine("FROM KS2_JItReturnInfo A");
             sb.AppendLine("INNER JOIN [" + tbReturnSn + "] Re ON Re.ReturnSn=A.ReturnSn");
             sb.AppendLine("LEFT JOIN KS2_JItReturnInfoGoods B ON A.ReturnSn=B.ReturnSn");
