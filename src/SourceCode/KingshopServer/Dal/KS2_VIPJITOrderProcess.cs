@@ -1887,6 +1887,7 @@ namespace Torvoza.Kingshop.NewDal
             var groups = dt.GroupRowsBy(s => s["RenoticeID"].ConvertToString().Trim());
             foreach (var gdrRenotice in groups)
             {
+                drOtherRows = dt.Select(FilterStr);    //已匹配到前面提货单的行不再参与
                 int allNewQuantity = drOtherRows.Sum(sum => sum["SSQuantity"].ConvertToInt()); //新增的JIT多余批零
                 if (allNewQuantity <= 0) break;
 
