@@ -63,10 +63,10 @@ namespace Torvoza.Fgs.DAL
                 {
                     conn.Open();
                     DbTransaction tran = conn.BeginTransaction();
-                    sb.AppendLine("UPDATE BillNoSerial SET Serial = Serial + 1 WHERE TableName = @TableName AND NoPrefix = @NoPrefix;");
                     sb.AppendLine("INSERT INTO BillNoSerial (TableName, NoPrefix, Serial)");
-                    sb.AppendLine("SELECT @TableName, @NoPrefix, (SELECT ISNULL(MAX(CAST(RIGHT(" + keyColumn + ", 3) AS INT)), 0) + 1 FROM " + tableName + " WHERE " + keyColumn + " LIKE @NoPrefix + '%')");
+                    sb.AppendLine("SELECT @TableName, @NoPrefix, (SELECT ISNULL(MAX(CAST(RIGHT(" + keyColumn + ", 3) AS INT)), 0) FROM " + tableName + " WHERE " + keyColumn + " LIKE @NoPrefix + '%')");
                     sb.AppendLine("  FROM (SELECT 1 AS n WHERE NOT EXISTS (SELECT 1 FROM BillNoSerial WHERE TableName = @TableName AND NoPrefix = @NoPrefix)) A;");
+                    sb.AppendLine("UPDATE BillNoSerial SET Serial = Serial + 1 WHERE TableName = @TableName AND NoPrefix = @NoPrefix;");
                     sb.AppendLine("SELECT Serial FROM BillNoSerial WHERE TableName = @TableName AND NoPrefix = @NoPrefix");
                     using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
                     {
