@@ -151,6 +151,7 @@ namespace KingshopServer.Tests
             ds.Tables["Goods"].Select("RenoticeID='RN3'").Single()["SSQuantity"] = 0;    // RN3 has room too: G2 stays with RN1
             process.JITReturnInfoCreateWarehouseReceiverReturnBat(ds, "u1");
 
+            Assert.Equal(1L, Sql("SELECT COUNT(*) FROM PuReceipt WHERE Type = 3 AND Posted = 0"));
             Assert.Equal("RN1 G1 4|RN1 G2 1", Sql(
                 "SELECT string_agg(concat_ws(' ', P.RenoticeID, G.Goods_No, G.Quantity), '|' ORDER BY G.Goods_No) FROM PuReceipt P JOIN PuReceiptSSGoods G ON G.PuReceiptID = P.PuReceiptID WHERE P.Type = 3 AND P.Posted = 0"));
             Assert.Equal(0L, Sql("SELECT COUNT(*) FROM KS2_RetailOrder"));
