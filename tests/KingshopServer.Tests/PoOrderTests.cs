@@ -19,10 +19,10 @@ namespace KingshopServer.Tests
 
             Assert.Equal(3, dt.Rows.Count);
             DataRow all = dt.Rows[0];
-            Assert.Equal(new object[] { "ALL", "全国", 8L, 30L, 6L }, all.ItemArray.Select(v => v is int ? (long)(int)v : v));
+            Assert.Equal(new object[] { "ALL", "全国", 8L, 30L, 6L }, all.ItemArray);
             DataRow sh = dt.Select("Sub_Warehouse='VIP_SH'").Single();
             Assert.Equal("上海仓", sh["SendWareName"]);
-            Assert.Equal(20L, System.Convert.ToInt64(sh["Supply_Num"]));
+            Assert.Equal(20L, sh["Supply_Num"]);
         }
 
         [Fact]
