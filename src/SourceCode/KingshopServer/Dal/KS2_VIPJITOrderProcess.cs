@@ -2140,7 +2140,7 @@ namespace Torvoza.Kingshop.NewDal
                 using (conn = db.CreateConnection())
                 {
                     conn.Open();
-                    string address_ID_tmpTable = DatabaseService.DataTableToSqlTmpTable(db, conn, ds.Tables[0]);
+                    string apply_tmpTable = DatabaseService.DataTableToSqlTmpTable(db, conn, ds.Tables[0]);
                     DbTransaction tran = conn.BeginTransaction();
 
                     #region 创建工单申请记录
@@ -2152,7 +2152,7 @@ namespace Torvoza.Kingshop.NewDal
                     sbSql.AppendLine("SELECT a.EOrderID, a.RetailOrderID, a.KsCustomerID, @Operator, a.CooperationNo, a.VendorID");
                     sbSql.AppendLine("                 , a.Is_Store_Delivery, a.OldWarehouseCode, a.OldWarehouseNo, a.NewSendWarehouseCode, a.NewKsWarehouse");
                     sbSql.AppendLine("                 , a.ApplyReason, a.ApplyRemark, a.ApplyTime, a.ApplyWorkflow_sn, a.ApplyRequest_id, a.ApplyError_code, a.ApplyError_msg, a.ApplyResult ");
-                    sbSql.AppendLine("FROM [" + address_ID_tmpTable + "] a ");
+                    sbSql.AppendLine("FROM [" + apply_tmpTable + "] a ");
                     using (dbCommand = db.GetSqlStringCommand(sbSql.ToString()))
                     {
                         db.AddInParameter(dbCommand, "Operator", DbType.AnsiString, userNo);
