@@ -1322,8 +1322,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         cmd.Connection = conn;
 
-                        DataSet ds = db.ExecuteDataSet(cmd);
-                        result.Result = ds;
+                        result.Result = db.ExecuteDataSet(cmd);
                         return result;
                     }
                 }
@@ -2023,8 +2022,7 @@ namespace Torvoza.Kingshop.NewDal
                     {
                         dbCommand.Connection = conn;
                         db.AddInParameter(dbCommand, "KSCustomer_ID", DbType.AnsiString, ksCustomer_ID);
-                        DataTable dtResult = db.ExecuteDataSet(dbCommand).Tables[0].Copy();
-                        result.Tables.Add(dtResult);
+                        result.Tables.Add(db.ExecuteDataSet(dbCommand).Tables[0].Copy());
                     }
                 }
             }
@@ -2131,8 +2129,6 @@ namespace Torvoza.Kingshop.NewDal
             string retailOrderID = string.Empty;
             int is_Store_Delivery = 0;
             string eOrderID = string.Empty;
-            string ksWarehouse = string.Empty;
-            string strTable = string.Empty;
             string newKsWarehouse = string.Empty;
             string newSendWarehouseCode = string.Empty;
             try
